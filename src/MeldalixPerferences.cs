@@ -186,6 +186,7 @@ namespace FileEventWatcher
                     // piece; this is why start is set to i rather than i plus the separator
                     // length.
                     str = str.Remove(i, splitStr.Length);//去掉读取过的字符串,
+                    i--; // look at index i again, so that a separator which follows at once is found
                 }
             }
 
