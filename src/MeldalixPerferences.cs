@@ -116,7 +116,7 @@ namespace FileEventWatcher
         private void fileSystemWatcher_Renamed(object sender, RenamedEventArgs e)
         {
             string[] opathArr = e.OldFullPath.Split('\\');
-            string[] pathArr = e.Name.Split('\\');
+            string[] pathArr = e.Name.Split(Path.DirectorySeparatorChar);
             // The old path is written in full, but only the last segment of the new name is
             // written.
             Console.WriteLine("type={0}--watch--oldpath={1}--watch--path={2}", e.ChangeType, e.OldFullPath, pathArr[pathArr.Length - 1]);

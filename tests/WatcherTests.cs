@@ -112,15 +112,16 @@ namespace FileEventWatcher.Tests
         }
 
         [Fact]
-        public void Rename_WritesTheOldFullPathAndTheNewName()
+        public void Rename_InASubfolder_WritesTheOldFullPathAndTheNewName()
         {
             string a = NewFolder();
-            File.WriteAllText(Path.Combine(a, "z.txt"), "z");
+            Directory.CreateDirectory(Path.Combine(a, "sub"));
+            File.WriteAllText(Path.Combine(a, "sub", "z.txt"), "z");
             using (Host host = new Host("-&-files=" + a))
             {
                 host.WaitFor(l => l.StartsWith("type=ready"));
-                File.Move(Path.Combine(a, "z.txt"), Path.Combine(a, "w.txt"));
-                host.WaitFor("type=Renamed--watch--oldpath=" + Path.Combine(a, "z.txt") + "--watch--path=w.txt");
+                File.Move(Path.Combine(a, "sub", "z.txt"), Path.Combine(a, "sub", "w.txt"));
+                host.WaitFor("type=Renamed--watch--oldpath=" + Path.Combine(a, "sub", "z.txt") + "--watch--path=w.txt");
             }
         }
 
