@@ -37,24 +37,23 @@ namespace FileEventWatcher.Tests
                 get { lock (lines) return lines.ToArray(); }
             }
 
-            public string WaitFor(Func<string, bool> match)
+            public void WaitFor(Func<string, bool> match)
             {
                 Stopwatch watch = Stopwatch.StartNew();
                 while (watch.Elapsed < Timeout)
                 {
-                    string line = Lines.FirstOrDefault(match);
-                    if (line != null)
+                    if (Lines.Any(match))
                     {
-                        return line;
+                        return;
                     }
                     Thread.Sleep(50);
                 }
                 throw new Xunit.Sdk.XunitException("no such line in: " + string.Join(" | ", Lines));
             }
 
-            public string WaitFor(string line)
+            public void WaitFor(string line)
             {
-                return WaitFor(l => l == line);
+                WaitFor(l => l == line);
             }
 
             // Waits for the exit, and for every line written before it.
