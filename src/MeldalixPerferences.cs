@@ -152,8 +152,8 @@ namespace FileEventWatcher
         
 
         /// <summary>
-        /// The input must be at least as long as splitStr, or the first Substring throws. A missing
-        /// trailing separator is added so the last piece is also collected. Example: "a-&amp;-b"
+        /// A missing trailing separator is added so the last piece is also collected, even from an
+        /// input shorter than splitStr, such as ".". Example: "a-&amp;-b"
         /// becomes "a-&amp;-b-&amp;-" and yields ["a", "b"]. A leading or doubled separator yields
         /// empty pieces, which startWatch skips.
         /// </summary>
@@ -162,7 +162,7 @@ namespace FileEventWatcher
             List<string> alStrs = new List<string>();
             int start = 0;
             int length = splitStr.Length;
-            string endStr = str.Substring(str.Length - length);
+            string endStr = str.Substring(Math.Max(0, str.Length - length));
             if (!String.Equals(endStr, splitStr))
             {
                 str = str + splitStr;

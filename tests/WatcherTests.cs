@@ -163,6 +163,7 @@ namespace FileEventWatcher.Tests
             Assert.Equal(new[] { "a", "b" }, perferences.SpiltStrings("a-&-b-&-", "-&-"));
             Assert.Equal(new[] { "", "a" }, perferences.SpiltStrings("-&-a", "-&-"));
             Assert.Equal(new[] { "a", "", "b" }, perferences.SpiltStrings("a-&--&-b", "-&-"));
+            Assert.Equal(new[] { "." }, perferences.SpiltStrings(".", "-&-"));
         }
 
         [Fact]
