@@ -21,8 +21,7 @@ namespace FileEventWatcher
         {
             if (perInstance == null)
             {
-                object syncRoot = syncObject;
-                lock (syncRoot)
+                lock (syncObject)
                 {
                     if (perInstance == null)
                         perInstance = new MeldalixPerferences();
